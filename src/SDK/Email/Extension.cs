@@ -9,12 +9,6 @@
  * one copy is queued at a time.
  */
 using Crestron.DeviceDrivers.SDK;
-using Crestron.DeviceDrivers.SDK.Attributes;
-using Crestron.DeviceDrivers.SDK.EntityModel;
-using Crestron.DeviceDrivers.SDK.Extensions.ActionTypes;
-using Crestron.DeviceDrivers.SDK.Extensions.TouchpanelPresentation;
-using Crestron.DeviceDrivers.SDK.PropertySubsets;
-using Crestron.DeviceDrivers.SDK.TypeConverters.ListItems;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.Host;
@@ -23,10 +17,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Crestron.DeviceDrivers.EntityModel;
 using System.Collections;
-using Crestron.DeviceDrivers.EntityModel.Data;
-using Crestron.DeviceDrivers.SDK.Extensions.Experimental.Jobs;
 
 namespace SOLNOTEC.SDK.Email
 {
