@@ -1,3 +1,4 @@
+using SOLNOTEC.Support;
 using Xunit;
 
 public class ExtensionTests
@@ -80,6 +81,26 @@ public class ExtensionTests
         Assert.Equal("Doorbell", mail.Header("Subject"));
         Assert.Equal("Doorbell", mail.Body);
         Assert.Equal("5", mail.Header("X-Priority"));
+    }
+
+    [Fact]
+    public void Form_labels_match_what_the_driver_reads()
+    {
+        using var server = new TestSmtpServer();
+        using var host = new TestHost();
+        var form = host.Driver.Configuration.Items.ToDictionary(item => item.Name);
+        var typed = new Dictionary<string, string> { ["Title"] = "Alarm", ["Subject"] = "Door open", ["Body"] = "Open", ["To"] = "guard@example.com" };
+
+        host.Configure(TestHost.Settings(server.Port), string.Join("|", form["Message 1"].Choices.Select(label => typed.GetValueOrDefault(label, ""))));
+        host.Driver.Press("Message 1");
+
+        var mail = server.Next()!;
+        Assert.Equal("Door open", mail.Header("Subject"));
+        Assert.Equal(new[] { "guard@example.com" }, mail.Recipients);
+        Assert.Equal("Subject", form["Defaults"].Choices[0]);
+        var secure = form["Secure"].Choices.Select(SOLNOTECSmtp.ParseSecurity).ToArray();
+        Assert.Equal(SOLNOTECSmtpSecurity.Auto, secure[0]);
+        Assert.Equal(Enum.GetValues<SOLNOTECSmtpSecurity>().Order(), secure.Order());
     }
 
     [Fact]

@@ -95,14 +95,14 @@ namespace SOLNOTEC.SDK.Email
                 buttons.onException = this.onException;
                 buttons.Parameters = new[]
                 {
-                    "Subject",
+                    "Title",
                     "From",
-                    "To",
+                    "Subject",
                     "Body",
                     "Priority",
-                    "Attachments"
+                    "To"
                 };
-                buttons.Example = "Subject|From|To|Body|Priority|Attachments";
+                buttons.Example = "Title|From|Subject|Body|Priority|To";
                 buttons.addAttributes = addAttributes;
                 buttons.onButtonPressed = buttonPressed;
                 buttons.establishAttributes(ApplyConfigurationItems);
@@ -148,7 +148,7 @@ namespace SOLNOTEC.SDK.Email
         /// Choices for the Secure list, with the first as default; applySettings passes the chosen
         /// text to ParseSecurity.
         /// </summary>
-        static readonly string[] shareTypes = { "r", "r/w", "r/w/d", "r/w/m" };
+        static readonly string[] shareTypes = { "Auto", "None", "STARTTLS", "TLS" };
         static SOLNOTECListButtonsDevice CreateDevice()
         {
             return new SOLNOTECListButtonsDevice
@@ -209,7 +209,7 @@ namespace SOLNOTEC.SDK.Email
 
             // ensureSettings reads three values from here and uses them, in order, as subject,
             // body and priority of the default message.
-            nd.addParameters("Defaults", "Defaults", new[] { "To", "Body", "Priority" }, "Newsletter|Us|SOLNOTEC|Alert!", string.Empty, false);
+            nd.addParameters("Defaults", "Defaults", new[] { "Subject", "Body", "Priority" }, "Newsletter|Us|SOLNOTEC|Alert!", string.Empty, false);
         }
 
         void buttonPressed(int id)
