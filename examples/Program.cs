@@ -42,7 +42,8 @@ resources.ErrorLog.Written += line => Console.WriteLine($"error   | {line}");
 var driver = new Extension(new DriverControllerCreationArgs(), resources);
 if (form)
     foreach (var item in driver.Configuration.Items)
-        Console.WriteLine($"form    | {item.Step}: {item.Name} [{string.Join("|", item.Choices ?? [])}] default \"{item.Default}\"{(item.Required ? " required" : "")}");
+        Console.WriteLine($"form    | {item.Step}: {item.Name} [{string.Join("|", item.Choices ?? [])}] default \"{item.Default}\""
+            + (item.Required ? " required" : "") + (item.Secret ? " secret" : "") + (string.IsNullOrEmpty(item.Example) ? "" : $" e.g. {item.Example}"));
 driver.DefinitionChanged += (sender, e) => Console.WriteLine($"host    | actions: {string.Join(", ", driver.Actions)}");
 foreach (var (step, values) in new[] { ("Message", message), ("System", system) })
 {

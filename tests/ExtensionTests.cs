@@ -139,23 +139,22 @@ public class ExtensionTests
         using var server = new TestSmtpServer();
         using var host = new TestHost();
         host.Configure(TestHost.Settings(server.Port), "Alarm");
-        Func<string, bool> trace = line => line.StartsWith("▶-[SOLNOTECSmtp.Send]");
+        int Traced() => host.Resources.Console.Lines.Count(line => line.StartsWith("▶-[SOLNOTECSmtp.Send]"));
+        void Send(int count)
+        {
+            host.Driver.Press("Message 1");
+            server.Next();
+            Assert.True(host.Console(_ => host.Resources.Console.Lines.Count(line => line.EndsWith(":sendMessage:Alarm:success")) == count));
+        }
 
-        host.Driver.Press("Message 1");
-        server.Next();
-        Assert.False(host.Console(trace, 1));
-
+        Send(1);
+        Assert.Equal(0, Traced());
         host.Driver.SwitchDebugging(true);
-        host.Driver.Press("Message 1");
-        server.Next();
-        Assert.True(host.Console(trace));
-
+        Send(2);
+        Assert.Equal(1, Traced());
         host.Driver.SwitchDebugging(false);
-        int traced = host.Resources.Console.Lines.Count(trace);
-        host.Driver.Press("Message 1");
-        server.Next();
-        Assert.True(host.Console(line => line.EndsWith(":sendMessage:Alarm:success") && host.Resources.Console.Lines.Count(l => l.EndsWith(":success")) == 3));
-        Assert.Equal(traced, host.Resources.Console.Lines.Count(trace));
+        Send(3);
+        Assert.Equal(1, Traced());
     }
 
     [Fact]

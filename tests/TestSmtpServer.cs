@@ -29,11 +29,10 @@ sealed class TestSmtpServer : IDisposable
         services.Add(new Store(received));
         if (login != null) services.Add(new DelegatingUserAuthenticator(login));
         _ = new SmtpServer.SmtpServer(options, services).StartAsync(stop.Token);
-        for (var until = DateTime.Now.AddSeconds(5); !Listening() && DateTime.Now < until;) Thread.Sleep(20);
+        var listeners = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties();
+        for (var until = DateTime.Now.AddSeconds(5); !listeners.GetActiveTcpListeners().Any(e => e.Port == Port) && DateTime.Now < until;)
+            Thread.Sleep(20);
     }
-
-    bool Listening() => IPGlobalPropertiesListeners().Any(e => e.Port == Port);
-    static IPEndPoint[] IPGlobalPropertiesListeners() => System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners();
 
     public static int FreePort()
     {
