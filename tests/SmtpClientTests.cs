@@ -15,7 +15,7 @@ public class SmtpClientTests
         bool sent = smtp.Send(new SOLNOTECSmtpMessage
         {
             From = "me@example.com", FromName = "Me", To = { "a@example.com", "b@example.com" },
-            Subject = "Hello", Body = "first\nsecond", Priority = -1
+            Subject = "Hello\rthere", Body = "first\nsecond", Priority = -1
         });
 
         Assert.True(sent, smtp.lastError);
@@ -23,7 +23,7 @@ public class SmtpClientTests
         Assert.Equal(new[] { "a@example.com", "b@example.com" }, mail.Recipients);
         Assert.Equal("\"Me\" <me@example.com>", mail.Header("From"));
         Assert.Equal("a@example.com, b@example.com", mail.Header("To"));
-        Assert.Equal("Hello", mail.Header("Subject"));
+        Assert.Equal("Hello there", mail.Header("Subject"));
         Assert.Equal("5", mail.Header("X-Priority"));
         Assert.Equal("first\r\nsecond", mail.Body);
         Assert.False(smtp.lastEncrypted);
@@ -33,7 +33,7 @@ public class SmtpClientTests
     public void Login_accepted_and_refused()
     {
         using var server = new TestSmtpServer(login: (user, password) => user == "user" && password == "secret");
-        var smtp = Client(server.Port);
+        var smtp = Client(server.Port, SOLNOTECSmtpSecurity.None);
         smtp.Username = "user";
         smtp.Password = "secret";
         Assert.True(smtp.Check(), smtp.lastError);
@@ -58,11 +58,17 @@ public class SmtpClientTests
     [Fact]
     public void Tls_failures_are_named_in_lastError()
     {
-        using (var plain = new TestSmtpServer())
+        bool loginSent = false;
+        using (var plain = new TestSmtpServer(login: (user, password) => loginSent = true))
         {
             var smtp = Client(plain.Port, SOLNOTECSmtpSecurity.StartTls);
             Assert.False(smtp.Check());
             Assert.Equal("The server does not advertise STARTTLS.", smtp.lastError);
+            smtp = Client(plain.Port);
+            smtp.Username = "user";
+            Assert.False(smtp.Check());
+            Assert.Equal("The server does not advertise STARTTLS.", smtp.lastError);
+            Assert.False(loginSent);
         }
         using (var starttls = new TestSmtpServer(certificate: true))
         {

@@ -318,7 +318,7 @@ namespace SOLNOTEC.Support
                     if(!negotiateIdentity())
                         return logoutProtocol(false);
                 }
-                else if(Security == SOLNOTECSmtpSecurity.StartTls)
+                else if(Security == SOLNOTECSmtpSecurity.StartTls || !String.IsNullOrEmpty(Username))
                 {
                     setLastError("The server does not advertise STARTTLS.");
                     return logoutProtocol(false);
@@ -786,7 +786,7 @@ namespace SOLNOTEC.Support
         /// <returns>Sanitised string safe for SMTP embedding.</returns>
         private static String sanitizeAddress(String value)
         {
-            return (value ?? String.Empty).Replace("|", " ").Replace('\n', ' ').Trim();
+            return (value ?? String.Empty).Replace("|", " ").Replace('\r', ' ').Replace('\n', ' ').Trim();
         }
         /// <summary>
         /// True when the value contains only 7-bit ASCII characters.

@@ -5,7 +5,7 @@ namespace SOLNOTEC.Support
     /// </summary>
     public enum SOLNOTECSmtpSecurity
     {
-        /// <summary>Implicit TLS on port 465, else STARTTLS when the server offers it.</summary>
+        /// <summary>Implicit TLS on port 465, else STARTTLS when the server offers it; a login is sent only encrypted.</summary>
         Auto = 0,
         /// <summary>Plain text, STARTTLS is never asked for.</summary>
         None,
