@@ -39,7 +39,7 @@ namespace SOLNOTEC.SDK.Email
         /// The sender and default recipients are filled by applySettings; to is used whenever a
         /// message parses no recipients of its own.
         /// </summary>
-        System.Collections.Generic.List<string> to = new List<string>();
+        List<string> to = new List<string>();
         /// <summary>
         /// Joined server settings from the last check that need not be repeated; applySettings
         /// compares against it to skip an unchanged server.
@@ -48,10 +48,10 @@ namespace SOLNOTEC.SDK.Email
 
         private readonly object locker = new object();
         /// <summary>
-        /// Set by the first ensureSettings call and never cleared in this class, so the default
+        /// Set by the first prepareDeferred call and never cleared in this class, so the default
         /// message is built at most once.
         /// </summary>
-        bool isRefreshing;
+        bool isDeferredPrepared;
         /// <summary>
         /// The pending default message; queueDequeued recognises it by reference, not by content,
         /// so a button with identical values is still treated as an ordinary message.
@@ -59,7 +59,7 @@ namespace SOLNOTEC.SDK.Email
         string[] deferredMessage;
         /// <summary>
         /// True while deferredMessage sits in the queue; it is read and set under locker so
-        /// doPromptUser cannot enqueue it twice.
+        /// enqueueDeferred cannot enqueue it twice.
         /// </summary>
         bool isDeferring;
         SOLNOTECTimer deferTimer;
@@ -118,7 +118,7 @@ namespace SOLNOTEC.SDK.Email
         #region Actions
 
         /// <summary>
-        /// Stops the retry timer before the queue and client that doPromptUser and sending use,
+        /// Stops the retry timer before the queue and client that enqueueDeferred and sending use,
         /// then releases the buttons and finally the base.
         /// </summary>
         public override void Dispose()
@@ -148,7 +148,7 @@ namespace SOLNOTEC.SDK.Email
         /// Choices for the Secure list, with the first as default; applySettings passes the chosen
         /// text to ParseSecurity.
         /// </summary>
-        static readonly string[] shareTypes = { "Auto", "None", "STARTTLS", "TLS" };
+        static readonly string[] secureTypes = { "Auto", "None", "STARTTLS", "TLS" };
         static SOLNOTECListButtonsDevice CreateDevice()
         {
             return new SOLNOTECListButtonsDevice
@@ -200,14 +200,14 @@ namespace SOLNOTEC.SDK.Email
         {
             onConsole?.Invoke($"{Name}:addAttributes");
 
-            nd.addList("Secure", "Secure", "System", shareTypes[0], shareTypes, true);
+            nd.addList("Secure", "Secure", "System", secureTypes[0], secureTypes, true);
 
             nd.addString("From", "From", "System", string.Empty, false, false);
             nd.addString("From Name", "From Name", "System", string.Empty, false, false);
             nd.addString("To", "To", "System", string.Empty, true, false);
             nd.addBoolean("Prompt When Needed", "Prompt When Needed", "System", false, false, false);
 
-            // ensureSettings reads three values from here and uses them, in order, as subject,
+            // prepareDeferred reads three values from here and uses them, in order, as subject,
             // body and priority of the default message.
             nd.addParameters("Defaults", "Defaults", new[] { "Subject", "Body", "Priority" }, "Newsletter|Us|SOLNOTEC|Alert!", string.Empty, false);
         }
@@ -218,8 +218,7 @@ namespace SOLNOTEC.SDK.Email
 
             // The whole value array for this button is queued; when TryEnqueue refuses it, the
             // press is only logged and the message is dropped.
-            bool enqueued = queue.TryEnqueue(buttons.getValues(id));
-            if (!enqueued)
+            if (!queue.TryEnqueue(buttons.getValues(id)))
                 onConsole?.Invoke($"{Name}:buttonPressed:{id}:queue:full");
         }
 
@@ -255,7 +254,7 @@ namespace SOLNOTEC.SDK.Email
             }
             else if (passed && deferredMessage != null)
             {
-                doPromptUser();
+                enqueueDeferred();
             }
         }
 
@@ -284,7 +283,7 @@ namespace SOLNOTEC.SDK.Email
                 To = to,
                 Subject = (subject.Length > 0) ? subject : title,
                 Body = (body.Length > 0) ? body : title,
-                Priority = cPriority(value(message,4))
+                Priority = parsePriority(value(message,4))
             });
             // Read right after Send so the logged reason belongs to this attempt.
             string lastError = smtp.lastError;
@@ -301,33 +300,33 @@ namespace SOLNOTEC.SDK.Email
         /// Builds the default message from Defaults only when Prompt When Needed is on, using Name
         /// for the title and as the body fallback, then tries to queue it.
         /// </summary>
-        private void ensureSettings()
+        private void prepareDeferred()
         {
-            onConsole?.Invoke($"{Name}:ensureSettings:{isRefreshing}");
-            if (isRefreshing) return;
-            isRefreshing = true;
+            onConsole?.Invoke($"{Name}:prepareDeferred:{isDeferredPrepared}");
+            if (isDeferredPrepared) return;
+            isDeferredPrepared = true;
 
             // The flag is already set when this returns, so turning the option on later does not
             // build a message in this class.
             if (nd.getBool("Prompt When Needed") == false) return;
 
-            string[] Defaults = nd.getParameters("Defaults", 3);
-            string subject = Defaults[0].Length > 0 ? Defaults[0] : "Crestron";
-            string body = Defaults[1].Length > 0 ? Defaults[1] : $"{Name}!";
+            string[] defaults = nd.getParameters("Defaults", 3);
+            string subject = defaults[0].Length > 0 ? defaults[0] : "Crestron";
+            string body = defaults[1].Length > 0 ? defaults[1] : $"{Name}!";
             // Same layout sendMessage reads: title, a slot sendMessage never reads, subject, body,
             // priority, and an empty recipient slot so the configured list applies.
-            deferredMessage = new[] { $"{Name} | SMTP", string.Empty, subject, body, Defaults[2], string.Empty };
-            doPromptUser();
+            deferredMessage = new[] { $"{Name} | SMTP", string.Empty, subject, body, defaults[2], string.Empty };
+            enqueueDeferred();
         }
 
         /// <summary>
-        /// Called by ensureSettings, by a successful ordinary send and by the retry timer; it
+        /// Called by prepareDeferred, by a successful ordinary send and by the retry timer; it
         /// queues the default only when one is pending and not already queued, and isDeferring
         /// records whether the enqueue succeeded.
         /// </summary>
-        void doPromptUser()
+        void enqueueDeferred()
         {
-            onConsole?.Invoke($"{Name}:doPromptUser");
+            onConsole?.Invoke($"{Name}:enqueueDeferred");
             lock (locker)
             {
                 if (deferredMessage == null || isDeferring) return;
@@ -344,16 +343,16 @@ namespace SOLNOTEC.SDK.Email
             // the default waits until an ordinary send succeeds.
             if (++deferCount > 60)
                 return;
-            deferTimer = new SOLNOTECTimer(doPromptUser, 60, false, false);
+            deferTimer = new SOLNOTECTimer(enqueueDeferred, 60, false, false);
         }
 
         /// <summary>
         /// Case-insensitive: "High" or "2" give 1, "low" or "5" give -1, and anything else,
         /// including "3" or empty, gives 0.
         /// </summary>
-        int cPriority(string t)
+        int parsePriority(string t)
         {
-            onConsole?.Invoke($"{Name}:cPriority:{t}");
+            onConsole?.Invoke($"{Name}:parsePriority:{t}");
             switch (t.ToLowerInvariant())
             {
                 case "1": case "2": case "high": case "max": case "urgent": return 1;
@@ -406,7 +405,7 @@ namespace SOLNOTEC.SDK.Email
                     RaiseDefinitionChangedEvent();
 
                     onEnd();
-                    ensureSettings();
+                    prepareDeferred();
 
                     onConsole?.Invoke($"{Name}:ApplyConfigurationItems:{stepId}");
                 }
@@ -420,8 +419,8 @@ namespace SOLNOTEC.SDK.Email
         }
 
         /// <summary>
-        /// Copies the server fields into the client, falling back to port 587 when the stored port
-        /// is zero or negative, and uses the SMTP username as sender when From is blank.
+        /// Copies the server fields into the client, falling back to the default port when the stored
+        /// port is zero or negative, and uses the SMTP username as sender when From is blank.
         /// </summary>
         void applySettings()
         {
@@ -434,7 +433,7 @@ namespace SOLNOTEC.SDK.Email
             smtp.Security = SOLNOTECSmtp.ParseSecurity(nd.getString("Secure"));
             
             if (smtp.Port <= 0)
-                smtp.Port = 587;
+                smtp.Port = settings.defPort;
 
             string from = (nd.getString("From") ?? string.Empty).Trim();
             this.from = from.Length > 0 ? from : smtp.Username;
@@ -484,13 +483,13 @@ namespace SOLNOTEC.SDK.Email
             }
         }
 
-        void addNote(string p, string m)
+        void addNote(string item, string message)
         {
-            onConsole?.Invoke($"{Name}:addNote:{p}:{m}");
+            onConsole?.Invoke($"{Name}:addNote:{item}:{message}");
             // Keeps only the first note per field, so a later message for the same field is
             // ignored.
-            if (!eDict.ContainsKey(p))
-                eDict.Add(p, m);
+            if (!eDict.ContainsKey(item))
+                eDict.Add(item, message);
         }
         #endregion
 
