@@ -91,7 +91,7 @@ namespace SOLNOTEC.Support
         /// </summary>
         public string lastError { get => _lastError; }
 
-        private void setLastError(String b) => _lastError = b;
+        private void setLastError(String value) => _lastError = value;
 
         /// <summary>
         /// True when the last AUTH attempt was refused with reply code 535 or 534:
@@ -99,14 +99,14 @@ namespace SOLNOTEC.Support
         /// </summary>
         public bool loginRefused { get => _loginRefused; }
 
-        private void setLoginRefused(Boolean b) => _loginRefused = b;
+        private void setLoginRefused(Boolean value) => _loginRefused = value;
 
         /// <summary>
         /// True when the last session was switched to an encrypted connection.
         /// </summary>
         public bool lastEncrypted { get => _lastEncrypted; }
 
-        private void setLastEncrypted(Boolean b) => _lastEncrypted = b;
+        private void setLastEncrypted(Boolean value) => _lastEncrypted = value;
 
         /// <summary>
         /// Closes any open connection.
@@ -137,13 +137,13 @@ namespace SOLNOTEC.Support
                     readTimeoutSecs = timeout;
                     if(!check())
                         return false;
-                    if(!expectReply("MAIL FROM:<" + sanitizeAddress(message.From) + ">", new int[] { 250 }))
+                    if(!expectReply("MAIL FROM:<" + sanitizeValue(message.From) + ">", new int[] { 250 }))
                         return logoutProtocol(false);
                     var accepted = 0;
 
                     foreach(String to in message.To)
                     {
-                        if(expectReply("RCPT TO:<" + sanitizeAddress(to) + ">", new int[] { 250, 251 }))
+                        if(expectReply("RCPT TO:<" + sanitizeValue(to) + ">", new int[] { 250, 251 }))
                             accepted++;
                         else
                             onConsole?.Invoke("  !!! recipient <" + to + "> rejected: " + lastError);
@@ -158,9 +158,9 @@ namespace SOLNOTEC.Support
                         return logoutProtocol(false);
                     sendCommand(dotStuff(composeMessage(message)) + "\r\n.\r\n", false);
                     applyReadTimeout(Math.Max(readTimeoutSecs, 600));
-                    var accepted2 = expectReply(new int[] { 250 });
+                    var dataAccepted = expectReply(new int[] { 250 });
                     applyReadTimeout(readTimeoutSecs);
-                    if(!accepted2)
+                    if(!dataAccepted)
                         return logoutProtocol(false);
                     onConsole?.Invoke(String.Format("Message accepted for {0} of {1} recipient(s).",
                         accepted, message.To.Count));
@@ -341,7 +341,7 @@ namespace SOLNOTEC.Support
 
             onConsole?.Invoke(String.Format("▶-[SOLNOTECSmtp.openConnection]Host[{0}]Port[{1}]", Host, Port));
             client = new TcpClient();
-            System.IAsyncResult connection = client.BeginConnect(Host.Trim(), Port, null, null);
+            IAsyncResult connection = client.BeginConnect(Host.Trim(), Port, null, null);
             if(!connection.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(connectTimeoutSecs)))
             {
                 try
@@ -391,7 +391,7 @@ namespace SOLNOTEC.Support
             SslProtocols protocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
 
 #pragma warning disable 0618
-            if(typeof(System.Object).Assembly.GetName().Name == "mscorlib")
+            if(typeof(Object).Assembly.GetName().Name == "mscorlib")
                 protocols |= (SslProtocols)12288;
 #pragma warning restore 0618
             ssl.AuthenticateAsClient(Host.Trim(), null, protocols, false);
@@ -412,7 +412,7 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke("▶-[SOLNOTECSmtp.negotiateIdentity]Identity[" + HeloName);
             IPAddress local = (socket?.Client?.LocalEndPoint as IPEndPoint)?.Address;
             String identity = !String.IsNullOrWhiteSpace(HeloName)
-                ? sanitizeAddress(HeloName)
+                ? sanitizeValue(HeloName)
                 : (local != null && local.AddressFamily == AddressFamily.InterNetwork
                     ? String.Format("[{0}]", local)
                     : "localhost");
@@ -422,7 +422,7 @@ namespace SOLNOTEC.Support
 
             if(code == 250)
             {
-                extensions = reply.Skip(1).Select(line => line).ToList();
+                extensions = reply.Skip(1).ToList();
 
                 return true;
             }
@@ -604,16 +604,16 @@ namespace SOLNOTEC.Support
         /// Writes raw command text to the stream; the caller supplies CRLF.
         /// </summary>
         /// <param name="command">Command text, including its line ending.</param>
-        /// <param name="hide">When true the command text is echoed whatever its length.</param>
+        /// <param name="alwaysEcho">When true the command text is echoed whatever its length.</param>
         /// <param name="secret">When true the command carries credentials and is not echoed.</param>
         /// <exception cref="IOException">An I/O error occurred while writing the connection.</exception>
-        private void sendCommand(String command, Boolean hide, Boolean secret = false)
+        private void sendCommand(String command, Boolean alwaysEcho, Boolean secret = false)
         {
             // long texts such as the message body are summarised by their length
             if(secret)
                 onConsole?.Invoke("▶-- [credentials hidden]");
-            else if(hide || command.Length < 500)
-                onConsole?.Invoke("▶-- " + command.TrimEnd(new Char[0]));
+            else if(alwaysEcho || command.Length < 500)
+                onConsole?.Invoke("▶-- " + command.TrimEnd());
             else
                 onConsole?.Invoke(String.Format("▶-- [message body, {0} chars]", command.Length));
             byte[] bytes = Encoding.UTF8.GetBytes(command);
@@ -672,7 +672,7 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke("▶-[SOLNOTECSmtp.composeMessage]Subject[" + message.Subject);
             StringBuilder part = new StringBuilder();
-            String from = sanitizeAddress(message.From);
+            String from = sanitizeValue(message.From);
             String domain = from.Substring(from.IndexOf('@') + 1);
             DateTimeOffset now = DateTimeOffset.Now;
             TimeSpan offset = now.Offset;
@@ -681,9 +681,9 @@ namespace SOLNOTEC.Support
 
             part.Append("Date: " + now.ToString("ddd, dd MMM yyyy HH:mm:ss", CultureInfo.InvariantCulture) + " " + utcOffset + "\r\n");
             part.Append("From: " + encodeMailbox(message.FromName, from) + "\r\n");
-            part.Append("To: " + String.Join(", ", message.To.Select(sanitizeAddress)) + "\r\n");
+            part.Append("To: " + String.Join(", ", message.To.Select(sanitizeValue)) + "\r\n");
             if(IsValidAddress(message.ReplyTo))
-                part.Append("Reply-To: " + sanitizeAddress(message.ReplyTo) + "\r\n");
+                part.Append("Reply-To: " + sanitizeValue(message.ReplyTo) + "\r\n");
             part.Append("Subject: " + encodeHeader(message.Subject) + "\r\n");
             part.Append(string.Format("Message-ID: <{0}@{1}>\r\n", Guid.NewGuid(), domain));
             if(message.Priority > 0)
@@ -712,7 +712,7 @@ namespace SOLNOTEC.Support
         /// <returns>Encoded header value, or the address alone when the name is empty.</returns>
         private static String encodeMailbox(String name, String address)
         {
-            String value = sanitizeAddress(name);
+            String value = sanitizeValue(name);
             if(value.Length == 0)
                 return address;
             if(!isPlainAscii(value) || value.IndexOfAny(new Char[] { '"', '\\' }) >= 0)
@@ -727,7 +727,7 @@ namespace SOLNOTEC.Support
         /// <returns>Encoded value, or the sanitized value when it is plain 7-bit ASCII.</returns>
         private static String encodeHeader(String value)
         {
-            value = sanitizeAddress(value);
+            value = sanitizeValue(value);
             if(!isPlainAscii(value) || value.Length >= 900)
                 return encodeWords(value);
             return value;
@@ -784,7 +784,7 @@ namespace SOLNOTEC.Support
         /// </summary>
         /// <param name="value">Untrusted input string.</param>
         /// <returns>Sanitised string safe for SMTP embedding.</returns>
-        private static String sanitizeAddress(String value)
+        private static String sanitizeValue(String value)
         {
             return (value ?? String.Empty).Replace("|", " ").Replace('\r', ' ').Replace('\n', ' ').Trim();
         }
@@ -820,9 +820,9 @@ namespace SOLNOTEC.Support
 
             for(; flat.InnerException != null && !(flat is SocketException); flat = flat.InnerException)
             { }
-            SocketException socket = flat as SocketException;
-            if(socket != null)
-                switch(socket.SocketErrorCode)
+            SocketException socketError = flat as SocketException;
+            if(socketError != null)
+                switch(socketError.SocketErrorCode)
                 {
                     case SocketError.ConnectionRefused:
                         return String.Format("Connection to {0}:{1} was refused by the host.", Host, Port);
@@ -835,9 +835,9 @@ namespace SOLNOTEC.Support
                     case SocketError.HostUnreachable:
                         return Host + " is unreachable from this system.";
                     default:
-                        return String.Format("{0}:{1} failed with socket error {2}.", Host, Port, socket.SocketErrorCode);
+                        return String.Format("{0}:{1} failed with socket error {2}.", Host, Port, socketError.SocketErrorCode);
                 }
-            if(error is System.IO.IOException && error.InnerException is SocketException
+            if(error is IOException && error.InnerException is SocketException
                 && ((SocketException)error.InnerException).SocketErrorCode == SocketError.TimedOut)
                 return String.Format("Connection to {0}:{1} timed out after {2} second(s).", Host, Port, readTimeoutSecs);
             if(error is AuthenticationException)
